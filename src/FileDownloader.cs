@@ -60,7 +60,7 @@ namespace FileDownloader {
         Stream contentStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
 
         // Create any missing directories along the way
-        Directory.CreateDirectory(Path.GetDirectoryName(saveTo_));
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(saveTo_)));
 
         // FileMode.Create overwrites any existing file at saveTo_.
         using (FileStream fs = new FileStream(saveTo_, FileMode.Create, FileAccess.Write)) {

@@ -1,0 +1,8 @@
+namespace AsyncTypes {
+  public enum State {
+    Idle,
+    Busy,
+    Error,
+    Cancelled
+  }
+}
