@@ -19,8 +19,9 @@ namespace FileDownloader {
       TimeSpan timeout_,
       Action<State, string, long, long> progress_) {
       // Captured before the first await, because ConfigureAwait(false) lets the rest of the method
-      // run on pool threads, and every report must reach the caller's context.
-      var sc = SynchronizationContext.Current;
+      // run on pool threads, and every report must reach the caller's context. A caller without
+      // one (a console app, a pool thread) gets its reports on pool threads.
+      var sc = SynchronizationContext.Current ?? new SynchronizationContext();
 
       using (var http = new System.Net.Http.HttpClient()) {
         http.Timeout = timeout_;

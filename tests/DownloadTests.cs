@@ -31,9 +31,10 @@ namespace DownloadTests {
 
     // Calls StartDownload as a UI thread would, and waits for its final (non-Busy) report.
     static async Task<(bool, (State, string, long, long))> Download(
-      string from_, string saveTo_, CancellationTokenSource cancel_ = null, double timeoutSeconds_ = 10) {
+      string from_, string saveTo_, CancellationTokenSource cancel_ = null, double timeoutSeconds_ = 10,
+      bool context_ = true) {
       var final = new TaskCompletionSource<(State, string, long, long)>();
-      SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+      SynchronizationContext.SetSynchronizationContext(context_ ? new SynchronizationContext() : null);
       bool ok = await FileDownloader.FileDownloader.StartDownload(from_, saveTo_,
         cancel_?.Token ?? CancellationToken.None, TimeSpan.FromSeconds(timeoutSeconds_),
         (state_, message_, total_, received_) => {
@@ -61,6 +62,8 @@ namespace DownloadTests {
       Assert.True(ok);
       Assert.Equal((State.Idle, "Complete", (long)data.Length, (long)data.Length), last);
       Assert.Equal(data, File.ReadAllBytes(saveTo));
+      // A console app or a pool thread has no SynchronizationContext: the reports still arrive.
+      Assert.Equal((true, last), await Download(url + "file.bin", NewPath(), context_: false));
     }
 
     [Fact]
