@@ -27,7 +27,7 @@ namespace FileDownloader {
         http.Timeout = timeout_;
 
         // First get the Headers via ResponseHeadersRead
-        var response = await http.SendAsync(
+        using var response = await http.SendAsync(
           new System.Net.Http.HttpRequestMessage(
             System.Net.Http.HttpMethod.Get, from_),
           System.Net.Http.HttpCompletionOption.ResponseHeadersRead,
@@ -58,7 +58,7 @@ namespace FileDownloader {
         long bytesReceived = 0;
         // An 81920-byte buffer.
         byte[] bytes = new byte[1024 * 80];
-        Stream contentStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
+        using Stream contentStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
 
         // Create any missing directories along the way
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(saveTo_)));
