@@ -29,7 +29,8 @@ namespace DownloadTests {
       return listener;
     }
 
-    // Calls StartDownload as a UI thread would, and waits for its final (non-Busy) report.
+    // Calls StartDownload as a UI thread would (as a console app, without context_), and waits for
+    // its final (non-Busy) report.
     static async Task<(bool, (State, string, long, long))> Download(
       string from_, string saveTo_, CancellationTokenSource cancel_ = null, double timeoutSeconds_ = 10,
       bool context_ = true) {
