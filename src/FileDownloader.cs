@@ -104,7 +104,7 @@ namespace FileDownloader {
         // Report success
         if (progress_ != null) {
           sc.Post(_ => {
-            progress_?.Invoke(State.Idle, "Complete", bytesTotal, bytesReceived);
+            progress_(State.Idle, "Complete", bytesTotal, bytesReceived);
           }, null);
         }
 
